@@ -36,7 +36,7 @@ app.MapPost("/extract", (ExtractRequest req) =>
 {
     try
     {
-        var imageBytes = Base64(req.Image);
+        var imageBytes = DecodeBase64(req.Image);
         var options = new FingerprintImageOptions { Dpi = req.Dpi > 0 ? req.Dpi : 500 };
         var image = new FingerprintImage(imageBytes, options);
         var template = new FingerprintTemplate(image);
@@ -54,8 +54,8 @@ app.MapPost("/match", (MatchRequest req) =>
     try
     {
         var options = new FingerprintImageOptions { Dpi = req.Dpi > 0 ? req.Dpi : 500 };
-        var probe = new FingerprintTemplate(new FingerprintImage(Base64(req.ProbeImage), options));
-        var candidate = new FingerprintTemplate(Base64(req.CandidateTemplate));
+        var probe = new FingerprintTemplate(new FingerprintImage(DecodeBase64(req.ProbeImage), options));
+        var candidate = new FingerprintTemplate(DecodeBase64(req.CandidateTemplate));
 
         double score = new FingerprintMatcher(probe).Match(candidate);
         double threshold = req.Threshold > 0 ? req.Threshold : 40.0;
@@ -76,7 +76,7 @@ app.MapPost("/identify", (IdentifyRequest req) =>
     try
     {
         var options = new FingerprintImageOptions { Dpi = req.Dpi > 0 ? req.Dpi : 500 };
-        var image = new FingerprintImage(Base64(req.Image), options);
+        var image = new FingerprintImage(DecodeBase64(req.Image), options);
         var probe = new FingerprintTemplate(image);
         var matcher = new FingerprintMatcher(probe);
         double threshold = req.Threshold > 0 ? req.Threshold : 40.0;
@@ -88,7 +88,7 @@ app.MapPost("/identify", (IdentifyRequest req) =>
             double score;
             try
             {
-                var candidate = new FingerprintTemplate(Base64(c.Template));
+                var candidate = new FingerprintTemplate(DecodeBase64(c.Template));
                 score = matcher.Match(candidate);
             }
             catch { continue; } // skip candidates whose template won't decode, keep scanning
@@ -110,7 +110,7 @@ app.MapPost("/identify", (IdentifyRequest req) =>
 app.Run();
 
 // Tolerant Base64 decoding: accepts URL-safe alphabet and optional "data:*;base64," prefix.
-static byte[] Base64(string input)
+static byte[] DecodeBase64(string input)
 {
     if (string.IsNullOrEmpty(input)) throw new FormatException("Empty base64 payload.");
     var comma = input.IndexOf(",", StringComparison.Ordinal);
